@@ -1,8 +1,11 @@
 // Stand-in for a running CAD program (AutoCAD, ZWCAD, GStarCAD, BricsCAD) as its COM
 // application object: not a CAD, only the members the project calls through dynamic.
 // What a drawing holds is the lines it was sent; saving writes them as text and opening
-// reads them back. A line starting with "(" is AutoLISP (Lisp.cs); any other non-empty line
-// starts a command that waits for input (the CAD is busy) until an empty line or ESC.
+// reads them back. The CAD takes the command line input on its own thread: SendCommand
+// returns once it has taken in all of the text and waits for more, also when AutoLISP waits
+// for the user's answer (getstring), which the next text gives. A line starting with "(" is
+// AutoLISP (Lisp.cs); any other non-empty line starts a command that waits for input (the CAD
+// is busy) until an empty line or ESC.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +15,10 @@ namespace CadStub
 {
     public class Application
     {
-        private readonly Lisp lisp = new Lisp();
+        private readonly Lisp lisp;
+        private readonly Queue<KeyValuePair<Document, string>> input = new Queue<KeyValuePair<Document, string>>();
+        private bool waiting;
+        private bool running;
         private string command;
 
         public Application(string name, string version, int hwnd)
@@ -23,6 +29,8 @@ namespace CadStub
             ThreadId = Thread.CurrentThread.ManagedThreadId;
             Documents = new Documents(this);
             Documents.Add();
+            lisp = new Lisp(ReadLine);
+            new Thread(Loop) { IsBackground = true }.Start();
         }
 
         public string Name { get; private set; }
@@ -42,26 +50,56 @@ namespace CadStub
         public State GetAcadState()
         {
             if (IsZwcad) throw new MissingMethodException(Name, "GetAcadState");
-            return new State(command == null);
+            return new State(command == null && !running);
         }
 
         public State GetZcadState()
         {
             if (!IsZwcad) throw new MissingMethodException(Name, "GetZcadState");
-            return new State(command == null);
+            return new State(command == null && !running);
         }
 
         internal void Run(Document document, string text)
         {
             if (text.EndsWith("\n")) text = text.Substring(0, text.Length - 1);
-            foreach (string raw in text.Split('\n'))
+            lock (input)
             {
-                string line = raw.TrimEnd('\r');
-                document.Lines.Add(line);
+                foreach (string raw in text.Split('\n'))
+                    input.Enqueue(new KeyValuePair<Document, string>(document, raw.TrimEnd('\r')));
+                Monitor.PulseAll(input);
+                while (input.Count > 0 || !waiting) Monitor.Wait(input);
+            }
+        }
+
+        // The next line of the command line, waited for; it goes into the drawing it was sent to.
+        private string ReadLine()
+        {
+            lock (input)
+            {
+                while (input.Count == 0)
+                {
+                    waiting = true;
+                    Monitor.PulseAll(input);
+                    Monitor.Wait(input);
+                }
+                waiting = false;
+                var next = input.Dequeue();
+                next.Key.Lines.Add(next.Value);
+                return next.Value;
+            }
+        }
+
+        private void Loop()
+        {
+            while (true)
+            {
+                string line = ReadLine();
                 if (line.StartsWith("("))
                 {
+                    running = true;
                     // A LISP error only shows on the CAD's command line.
                     try { lisp.Run(line); } catch (Exception) { }
+                    running = false;
                 }
                 else if (line.Length > 0)
                     command = command ?? line;

@@ -1,7 +1,8 @@
 // Stand-in for the AutoLISP interpreter inside a CAD program: only what the jobs send.
 // The project's RotSendWithResult wrapper needs progn setq if quote lambda load open close
-// princ strcat vl-catch-all-apply vl-catch-all-error-p vl-catch-all-error-message; user code
-// gets integer and real + - * / and strcat; any other function is the error
+// princ strcat vl-catch-all-apply vl-catch-all-error-p vl-catch-all-error-message
+// vl-file-delete; user code gets integer and real + - * /, strcat and getstring (the next line
+// of the command line); any other function is the error
 // "no function definition: NAME". Symbols are bound dynamically, as in AutoLISP. Files are
 // read and written in the ANSI code page of the current culture, as the project writes them.
 using System;
@@ -37,7 +38,7 @@ namespace CadStub
 
         private readonly Dictionary<string, object> globals = new Dictionary<string, object>();
 
-        public Lisp()
+        public Lisp(Func<string> readLine)
         {
             globals["T"] = new Symbol("T");
             globals["PROGN"] = new Func<List<object>, object>(args => args.LastOrDefault());
@@ -45,6 +46,8 @@ namespace CadStub
             globals["OPEN"] = new Func<List<object>, object>(args => new StreamWriter((string)args[0], ((string)args[1]).ToLower() == "a", Ansi));
             globals["CLOSE"] = new Func<List<object>, object>(args => { ((TextWriter)args[0]).Dispose(); return null; });
             globals["PRINC"] = new Func<List<object>, object>(Princ);
+            globals["VL-FILE-DELETE"] = new Func<List<object>, object>(args => File.Exists((string)args[0]) ? Delete((string)args[0]) : null);
+            globals["GETSTRING"] = new Func<List<object>, object>(args => readLine());
             globals["STRCAT"] = new Func<List<object>, object>(args => string.Concat(args.Select(Str)));
             globals["VL-CATCH-ALL-APPLY"] = new Func<List<object>, object>(CatchAllApply);
             globals["VL-CATCH-ALL-ERROR-P"] = new Func<List<object>, object>(args => args[0] is Exception ? globals["T"] : null);
@@ -194,6 +197,12 @@ namespace CadStub
             {
                 return error;
             }
+        }
+
+        private object Delete(string path)
+        {
+            File.Delete(path);
+            return globals["T"];
         }
 
         private static object Princ(List<object> args)

@@ -6,9 +6,10 @@ const assert = require('node:assert');
 const fs = require('fs');
 const os = require('os');
 const path = require('path');
-const edge = require('edge-js');
 
 const dir = fs.mkdtempSync(path.join(os.tmpdir(), 'cadrot-'));
+process.env.HOME = dir; // RotSendWithResult's files go to ~/@lisp/tmp; Mono reads HOME as it starts
+const edge = require('edge-js');
 
 function call(typeName, methodName, input) {
   const assemblyFile = path.join(__dirname, '..', 'build', typeName.split('.')[0] + '.dll');
@@ -152,6 +153,16 @@ test('a LISP error comes back as success:false with its message', () => {
   connect('lisperror');
   assert.deepStrictEqual(rot('RotSendWithResult', { key: 'lisperror', code: '(foo)', encoding: null }),
     { success: false, error: 'no function definition: FOO' });
+});
+
+test('RotSendWithResult of code that waits on the user fails after its wait; the CAD goes on', () => {
+  connect('prompt');
+  assert.deepStrictEqual(rot('RotSendWithResult', { key: 'prompt', code: '(getstring "Name: ")', encoding: null }),
+    { success: false, error: 'Timed out waiting for the result' });
+  assert.strictEqual(busy('prompt'), true);
+  rot('RotSendCommand', { key: 'prompt', code: 'Ada' });
+  assert.strictEqual(busy('prompt'), false);
+  assert.deepStrictEqual(fs.readdirSync(path.join(dir, '@lisp', 'tmp')).filter((f) => f.endsWith('.lsp')), []);
 });
 
 test('RotOpenDoc needs a filePath that exists', () => {

@@ -208,10 +208,11 @@ namespace CadRotHelper
                 // 写入用户代码
                 File.WriteAllText(userFile, code, Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage));
 
-                // 写入执行代码：(load) + 结果写入文件
+                // 写入执行代码：(load) 后删除用户代码文件，再建结果文件写入结果
                 var codeContent = "(progn" +
-                    "(setq f(open \"" + resultFile.Replace("\\", "\\\\") + "\" \"w\"))" +
                     "(setq r(vl-catch-all-apply '(lambda ()(load \"" + userFile.Replace("\\", "\\\\") + "\"))))" +
+                    "(vl-file-delete \"" + userFile.Replace("\\", "\\\\") + "\")" +
+                    "(setq f(open \"" + resultFile.Replace("\\", "\\\\") + "\" \"w\"))" +
                     "(if (vl-catch-all-error-p r)(princ(strcat \"ERROR:\"(vl-catch-all-error-message r)) f)(princ r f))" +
                     "(close f)(princ))";
 
@@ -223,7 +224,7 @@ namespace CadRotHelper
                     return Task.FromResult<object>(new Dictionary<string, object> { { "success", false }, { "error", "No active document" } });
                 }
 
-                activeDoc.SendCommand("(load \"" + codeFile.Replace("\\", "\\\\") + "\")\n");
+                activeDoc.SendCommand("(progn(load \"" + codeFile.Replace("\\", "\\\\") + "\")(vl-file-delete \"" + codeFile.Replace("\\", "\\\\") + "\"))\n");
 
                 // 等待结果文件
                 var maxWait = 10;
@@ -233,7 +234,7 @@ namespace CadRotHelper
                     maxWait--;
                 }
 
-                var result = "";
+                string result = null;
 
                 if (File.Exists(resultFile))
                 {
@@ -272,8 +273,18 @@ namespace CadRotHelper
                         }
                     }
                 }
+                else
+                {
+                    // 超时：CAD 可能稍后仍要加载代码文件（加载后由执行代码自行删除），此处不删
+                    return Task.FromResult<object>(new Dictionary<string, object> { { "success", false }, { "error", "Timed out waiting for the result" } });
+                }
 
                 CleanupFiles(resultFile, codeFile, userFile);
+
+                if (result == null)
+                {
+                    return Task.FromResult<object>(new Dictionary<string, object> { { "success", false }, { "error", "Cannot read the result file" } });
+                }
 
                 if (result.StartsWith("ERROR:"))
                 {
