@@ -46,7 +46,12 @@ namespace CadStub
             globals["OPEN"] = new Func<List<object>, object>(args => new StreamWriter((string)args[0], ((string)args[1]).ToLower() == "a", Ansi));
             globals["CLOSE"] = new Func<List<object>, object>(args => { ((TextWriter)args[0]).Dispose(); return null; });
             globals["PRINC"] = new Func<List<object>, object>(Princ);
-            globals["VL-FILE-DELETE"] = new Func<List<object>, object>(args => File.Exists((string)args[0]) ? Delete((string)args[0]) : null);
+            globals["VL-FILE-DELETE"] = new Func<List<object>, object>(args =>
+            {
+                if (!File.Exists((string)args[0])) return null;
+                File.Delete((string)args[0]);
+                return globals["T"];
+            });
             globals["GETSTRING"] = new Func<List<object>, object>(args => readLine());
             globals["STRCAT"] = new Func<List<object>, object>(args => string.Concat(args.Select(Str)));
             globals["VL-CATCH-ALL-APPLY"] = new Func<List<object>, object>(CatchAllApply);
@@ -197,12 +202,6 @@ namespace CadStub
             {
                 return error;
             }
-        }
-
-        private object Delete(string path)
-        {
-            File.Delete(path);
-            return globals["T"];
         }
 
         private static object Princ(List<object> args)
