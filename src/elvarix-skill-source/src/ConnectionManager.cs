@@ -248,16 +248,16 @@ namespace CadRotHelper
                             
                             if (!string.IsNullOrEmpty(encoding))
                             {
-                                result = System.Text.Encoding.GetEncoding(encoding).GetString(rawBytes).Trim();
+                                result = Encoding.GetEncoding(encoding).GetString(rawBytes).Trim();
                             }
                             else
                             {
                                 // 默认尝试 UTF-8，失败则尝试 GBK
-                                var utf8Text = System.Text.Encoding.UTF8.GetString(rawBytes);
+                                var utf8Text = Encoding.UTF8.GetString(rawBytes);
                                 if (utf8Text.Contains("�")) // UTF-8 解码失败
                                 {
-                                    try { result = System.Text.Encoding.GetEncoding("gbk").GetString(rawBytes).Trim(); }
-                                    catch { result = System.Text.Encoding.Default.GetString(rawBytes).Trim(); }
+                                    try { result = Encoding.GetEncoding("gbk").GetString(rawBytes).Trim(); }
+                                    catch { result = Encoding.Default.GetString(rawBytes).Trim(); }
                                 }
                                 else
                                 {
