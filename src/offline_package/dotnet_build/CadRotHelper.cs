@@ -12,7 +12,7 @@ namespace CadRotHelper
         private static extern int GetRunningObjectTable(uint reserved, out IRunningObjectTable prot);
 
         [DllImport("ole32.dll")]
-        private static extern int CreateBindCtx(uint reserved, out System.Runtime.InteropServices.ComTypes.IBindCtx ppbc);
+        private static extern int CreateBindCtx(uint reserved, out IBindCtx ppbc);
 
         [DllImport("user32.dll")]
         private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
